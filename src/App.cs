@@ -30,18 +30,17 @@ namespace CyviFen.Client
             // используем отдельный mutex.
             bool allowSecond = Environment.GetEnvironmentVariable("CYVIFEN_ALLOW_SECOND") == "1";
 
+            // Слушаем сигнал «покажись», который может прислать запуск. The event is made before
+            // the mutex, so a second copy that finds the mutex always finds the event too.
+            _activate = new EventWaitHandle(false, EventResetMode.AutoReset, ActivateEventName);
             _single = new Mutex(true, allowSecond ? MutexName + ".test" : MutexName, out var firstInstance);
             if (!firstInstance)
             {
-                // If the first copy has not created the event yet, OpenExisting throws and the
-                // wake-up is lost.
-                try { EventWaitHandle.OpenExisting(ActivateEventName).Set(); } catch { }
+                _activate.Set();
                 Shutdown();
                 return;
             }
 
-            // Слушаем сигнал «покажись», который может прислать запуск.
-            _activate = new EventWaitHandle(false, EventResetMode.AutoReset, ActivateEventName);
             // This is a background thread, so the endless wait never keeps the process alive;
             // window work is passed to the UI thread.
             var listener = new Thread(() =>

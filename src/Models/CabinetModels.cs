@@ -63,3 +63,17 @@ public sealed class CabinetData
     public bool CardEnabled { get; init; }
     public ReferralInfo? Referral { get; init; }
 }
+
+/// <summary>Ответ действия кабинета: ok или код ошибки панели.</summary>
+public sealed record ActionResult(bool Ok, string? Error);
+
+public sealed record DeviceInfo(long Id, string Name, string Platform, string PlatformLabel, string Model,
+    string OsVersion, bool Online, string LastLabel);
+
+public sealed class DevicesData
+{
+    public int Limit { get; init; }
+    public List<DeviceInfo> Devices { get; init; } = new();
+    public string? SubscriptionUrl { get; init; }
+    public bool NeedTelegram { get; init; }
+}

@@ -357,8 +357,8 @@ public sealed class VpnService : IDisposable
     public void Dispose()
     {
         // Blocks until disconnect finishes, which may include the elevated taskkill. Any error is
-        // swallowed.
-        try { DisconnectAsync().GetAwaiter().GetResult(); }
+        // swallowed. Task.Run keeps the awaits off the caller's UI thread, which this call blocks.
+        try { Task.Run(DisconnectAsync).GetAwaiter().GetResult(); }
         catch { }
     }
 }
