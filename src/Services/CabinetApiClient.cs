@@ -68,7 +68,10 @@ public sealed class CabinetApiClient : IDisposable
 
         PersistCookieFromJar();
 
-        using var doc = JsonDocument.Parse(json);
+        JsonDocument parsed;
+        try { parsed = JsonDocument.Parse(json); }
+        catch (JsonException) { return (false, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
+        using var doc = parsed;
         var root = doc.RootElement;
         if (!resp.IsSuccessStatusCode || !root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
         {
@@ -93,7 +96,10 @@ public sealed class CabinetApiClient : IDisposable
         if (resp.StatusCode == HttpStatusCode.Unauthorized)
             return (false, null, "unauthorized");
 
-        using var doc = JsonDocument.Parse(json);
+        JsonDocument parsed;
+        try { parsed = JsonDocument.Parse(json); }
+        catch (JsonException) { return (false, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
+        using var doc = parsed;
         var root = doc.RootElement;
         if (!resp.IsSuccessStatusCode || !root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
         {
@@ -113,7 +119,7 @@ public sealed class CabinetApiClient : IDisposable
         try
         {
             // Tell the panel to drop the cabinet session.
-            await _http.PostAsync("api/web/logout", content: null, ct);
+            using var resp = await _http.PostAsync("api/web/logout", content: null, ct);
         }
         catch { /* network down — still clear locally */ }
         finally
@@ -131,7 +137,10 @@ public sealed class CabinetApiClient : IDisposable
     public async Task<(bool ok, string? code, string? botUrl, string? pollUrl, string? error)> StartTelegramLoginAsync(CancellationToken ct = default)
     {
         using var resp = await _http.PostAsync("api/web/oauth/telegram/start", content: null, ct);
-        using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
+        JsonDocument parsed;
+        try { parsed = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct)); }
+        catch (JsonException) { return (false, null, null, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
+        using var doc = parsed;
         var root = doc.RootElement;
         if (!resp.IsSuccessStatusCode || !root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
         {
@@ -178,7 +187,10 @@ public sealed class CabinetApiClient : IDisposable
         using var resp = await _http.GetAsync(path + "?code=" + Uri.EscapeDataString(code), ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
         PersistCookieFromJar();
-        using var doc = JsonDocument.Parse(json);
+        JsonDocument parsed;
+        try { parsed = JsonDocument.Parse(json); }
+        catch (JsonException) { return (false, null, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
+        using var doc = parsed;
         var root = doc.RootElement;
         var status = root.TryGetProperty("status", out var st) ? st.GetString() : null;
         if (root.TryGetProperty("pending", out var pd) && pd.GetBoolean())

@@ -171,7 +171,7 @@ public sealed class VpnService : IDisposable
             };
             // A declined elevation prompt raises an exception here, which lands in the catch and
             // sets Error.
-            var proc = Process.Start(psi)
+            using var proc = Process.Start(psi)
                        ?? throw new InvalidOperationException("Не удалось запустить sing-box (отмена UAC?).");
 
             // Процесс скрыт — если упадёт, пользователь не увидит почему.
