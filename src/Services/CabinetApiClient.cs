@@ -68,10 +68,8 @@ public sealed class CabinetApiClient : IDisposable
 
         PersistCookieFromJar();
 
-        JsonDocument parsed;
-        try { parsed = JsonDocument.Parse(json); }
-        catch (JsonException) { return (false, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
-        using var doc = parsed;
+        using var doc = ParseOrNull(json);
+        if (doc is null) return (false, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}");
         var root = doc.RootElement;
         if (!resp.IsSuccessStatusCode || !root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
         {
@@ -96,10 +94,8 @@ public sealed class CabinetApiClient : IDisposable
         if (resp.StatusCode == HttpStatusCode.Unauthorized)
             return (false, null, "unauthorized");
 
-        JsonDocument parsed;
-        try { parsed = JsonDocument.Parse(json); }
-        catch (JsonException) { return (false, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
-        using var doc = parsed;
+        using var doc = ParseOrNull(json);
+        if (doc is null) return (false, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}");
         var root = doc.RootElement;
         if (!resp.IsSuccessStatusCode || !root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
         {
@@ -137,10 +133,8 @@ public sealed class CabinetApiClient : IDisposable
     public async Task<(bool ok, string? code, string? botUrl, string? pollUrl, string? error)> StartTelegramLoginAsync(CancellationToken ct = default)
     {
         using var resp = await _http.PostAsync("api/web/oauth/telegram/start", content: null, ct);
-        JsonDocument parsed;
-        try { parsed = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct)); }
-        catch (JsonException) { return (false, null, null, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
-        using var doc = parsed;
+        using var doc = ParseOrNull(await resp.Content.ReadAsStringAsync(ct));
+        if (doc is null) return (false, null, null, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}");
         var root = doc.RootElement;
         if (!resp.IsSuccessStatusCode || !root.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
         {
@@ -187,10 +181,8 @@ public sealed class CabinetApiClient : IDisposable
         using var resp = await _http.GetAsync(path + "?code=" + Uri.EscapeDataString(code), ct);
         var json = await resp.Content.ReadAsStringAsync(ct);
         PersistCookieFromJar();
-        JsonDocument parsed;
-        try { parsed = JsonDocument.Parse(json); }
-        catch (JsonException) { return (false, null, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}"); }
-        using var doc = parsed;
+        using var doc = ParseOrNull(json);
+        if (doc is null) return (false, null, null, resp.IsSuccessStatusCode ? "bad_response" : $"http_{(int)resp.StatusCode}");
         var root = doc.RootElement;
         var status = root.TryGetProperty("status", out var st) ? st.GetString() : null;
         if (root.TryGetProperty("pending", out var pd) && pd.GetBoolean())
@@ -387,6 +379,13 @@ public sealed class CabinetApiClient : IDisposable
             _session.CookieValue = cookie.Value;
             _session.Save();
         }
+    }
+
+    /// <summary>null, если тело не JSON (страница ошибки прокси, пустой 5xx).</summary>
+    static JsonDocument? ParseOrNull(string raw)
+    {
+        try { return JsonDocument.Parse(raw); }
+        catch (JsonException) { return null; }
     }
 
     static AccountInfo ParseAccount(JsonElement el) => new()
