@@ -259,14 +259,14 @@ public sealed class CabinetApiClient : IDisposable
     {
         if (!root.TryGetProperty("referral", out var r) || r.ValueKind != JsonValueKind.Object)
             return null;
-        int I(string n) => r.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : 0;
+        int IntOrZero(string n) => r.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.Number ? e.GetInt32() : 0;
         return new ReferralInfo
         {
             Promo = r.TryGetProperty("promo", out var pr) ? pr.GetString() ?? "" : "",
-            BonusDays = I("bonus_days"),
-            Invited = I("invited"),
-            Rewarded = I("rewarded"),
-            CardSumRub = I("card_sum_rub"),
+            BonusDays = IntOrZero("bonus_days"),
+            Invited = IntOrZero("invited"),
+            Rewarded = IntOrZero("rewarded"),
+            CardSumRub = IntOrZero("card_sum_rub"),
         };
     }
 
@@ -336,13 +336,14 @@ public sealed class CabinetApiClient : IDisposable
         if (root.TryGetProperty("hwid_devices", out var devs) && devs.ValueKind == JsonValueKind.Array)
             foreach (var d in devs.EnumerateArray())
             {
-                string S(string n) => d.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.String
+                string StringOrEmpty(string n) => d.TryGetProperty(n, out var e) && e.ValueKind == JsonValueKind.String
                     ? e.GetString() ?? "" : "";
                 list.Add(new DeviceInfo(
                     d.TryGetProperty("id", out var id) ? id.GetInt64() : 0,
-                    S("name"), S("platform"), S("platform_label"), S("model"), S("os_version"),
+                    StringOrEmpty("name"), StringOrEmpty("platform"), StringOrEmpty("platform_label"), StringOrEmpty("model"),
+                    StringOrEmpty("os_version"),
                     d.TryGetProperty("online", out var on) && on.ValueKind == JsonValueKind.True,
-                    S("last_label")));
+                    StringOrEmpty("last_label")));
             }
         return new DevicesData
         {
