@@ -276,7 +276,7 @@ public sealed class CabinetApiClient : IDisposable
         var (root, status) = await SendJsonAsync(HttpMethod.Get, "api/web/me", null, ct);
         var r = ToResult(root);
         if (!r.Ok)
-            return (null, status == 401 ? "unauthorized" : r.Error);
+            return (null, status == (int)HttpStatusCode.Unauthorized ? "unauthorized" : r.Error);
 
         var plans = new List<PlanInfo>();
         if (root.TryGetProperty("plans", out var plansEl) && plansEl.ValueKind == JsonValueKind.Array)
