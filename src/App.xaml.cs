@@ -122,7 +122,7 @@ namespace CyviFen.Client
                 };
                 anim.KeyFrames.Add(new LinearDoubleKeyFrame(-1.3, KeyTime.FromTimeSpan(TimeSpan.Zero)));
                 anim.KeyFrames.Add(new LinearDoubleKeyFrame(-1.3, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(2.7))));
-                // Worked example: the shine holds at -1.3 for 2.7 s, then eases across 2.6 brush
+                // The shine holds at -1.3 for 2.7 s, then eases across 2.6 brush
                 // widths to 1.3 in 1.8 s, and each loop restarts at -1.3.
                 anim.KeyFrames.Add(new SplineDoubleKeyFrame(1.3, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(4.5)),
                     new KeySpline(0.42, 0, 0.58, 1)));
